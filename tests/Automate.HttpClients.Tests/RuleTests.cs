@@ -46,6 +46,7 @@ namespace Automate.HttpClients.Tests
 
             Assert.True(response.IsError);
             Assert.Equal(ResponseErrorType.Exception, response.ErrorType);
+            Assert.NotEmpty(response.CorrelationId);
         }
 
         [Fact]
@@ -54,6 +55,13 @@ namespace Automate.HttpClients.Tests
             Assert.Equal(0, new CustomTokenResponse("{}").ExpiresIn);
             Assert.Equal(0, new CustomTokenResponse("{\"ExpirationDate\":\"2000-01-01T00:00:00Z\"}").ExpiresIn);
             Assert.True(new CustomTokenResponse($"{{\"ExpirationDate\":\"{DateTime.UtcNow.AddHours(1):O}\"}}").ExpiresIn > 0);
+        }
+
+        [Fact]
+        public void MissingAbsoluteExpirationDateIsAboutNowAndNullIsTwoFactorRequiredIsFalse()
+        {
+            Assert.InRange(new CustomTokenResponse("{}").AbsoluteExpirationDate, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            Assert.False(new CustomTokenResponse("{\"IsTwoFactorRequired\":null}").TwoFactorRequired);
         }
     }
 

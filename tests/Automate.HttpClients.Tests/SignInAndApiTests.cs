@@ -38,6 +38,7 @@ namespace Automate.HttpClients.Tests
             var withoutPasscode = await SignIn(_server, "twofactor", "secret");
             Assert.True(withoutPasscode.TwoFactorRequired);
             Assert.Null(withoutPasscode.Client);
+            Assert.NotEmpty(_log.Entries.Single(e => e.Entry.TryGetValue("MESSAGE", out var message) && message == "Two-factor required").Entry["CORRELATION_ID"]);
 
             var withPasscode = await SignIn(_server, "twofactor", "secret", "246810");
             Assert.False(withPasscode.TwoFactorRequired);
@@ -55,6 +56,7 @@ namespace Automate.HttpClients.Tests
             Assert.Equal("Error", tokenError.Level);
             Assert.Equal("Unauthorized", tokenError.Entry["TOKEN_RESPONSE_ERROR"]);
             Assert.Equal("Unknown user or wrong password", tokenError.Entry["TOKEN_RESPONSE_ERROR_DESCRIPTION"]);
+            Assert.All(_log.Entries.Where(e => e.Entry.ContainsKey("CORRELATION_ID")), e => Assert.NotEmpty(e.Entry["CORRELATION_ID"]));
         }
 
         [Fact]

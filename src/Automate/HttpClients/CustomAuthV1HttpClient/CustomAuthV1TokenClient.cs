@@ -119,7 +119,7 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
                 _loggingHelper.LogHttpRequest(request, "TokenClient.RequestAsyncCore");
                 // A transport failure becomes an exception response instead of a thrown exception,
                 // so callers only check IsError.
-                return new CustomTokenResponse(ex);
+                return new CustomTokenResponse(ex) { CorrelationId = request.GetCorrelationId() };
             }
 
             if (!response.IsSuccessStatusCode)
@@ -134,8 +134,8 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
             // Only 200 is parsed as a token; any other status, including another 2xx, becomes an
             // HTTP error.
             return response.StatusCode == HttpStatusCode.OK
-                ? new CustomTokenResponse(content)
-                : new CustomTokenResponse(response.StatusCode, response.ReasonPhrase, content);
+                ? new CustomTokenResponse(content) { CorrelationId = request.GetCorrelationId() }
+                : new CustomTokenResponse(response.StatusCode, response.ReasonPhrase, content) { CorrelationId = request.GetCorrelationId() };
         }
 
         private HttpRequestMessage GetCredentialsMessage()

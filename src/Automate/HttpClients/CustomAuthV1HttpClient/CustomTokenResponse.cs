@@ -47,10 +47,10 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
         {
             CreationTime = DateTime.UtcNow;
             // A missing or null field counts as false.
-            TwoFactorRequired = Json?.Value<bool>("IsTwoFactorRequired") == true;
+            TwoFactorRequired = Json?.Value<bool?>("IsTwoFactorRequired") == true;
             // A missing field falls back to the current time, so the token looks as if it were
             // already expiring.
-            AbsoluteExpirationDate = Json?.Value<DateTime>("AbsoluteExpirationDate") ?? DateTime.UtcNow;
+            AbsoluteExpirationDate = Json?.Value<DateTime?>("AbsoluteExpirationDate") ?? DateTime.UtcNow;
         }
 
         public CustomTokenResponse(Exception exception) : base(exception)
