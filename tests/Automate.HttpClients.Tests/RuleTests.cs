@@ -14,15 +14,16 @@ namespace Automate.HttpClients.Tests
     public class TokenResponseTests
     {
         [Theory]
-        [InlineData("{\"Message\":\"Refused\"}")]
-        [InlineData("{\"error\":\"Refused\"}")]
-        public void OkBodyWithAnErrorFieldIsAProtocolError(string body)
+        [InlineData("{\"Message\":\"Refused\"}", "Refused")]
+        [InlineData("{\"error\":\"Refused\"}", "Refused")]
+        [InlineData("{\"Message\":{\"Code\":7}}", "{\"Code\":7}")]
+        public void OkBodyWithAnErrorFieldIsAProtocolError(string body, string error)
         {
             var response = new CustomTokenResponse(body);
 
             Assert.True(response.IsError);
             Assert.Equal(ResponseErrorType.Protocol, response.ErrorType);
-            Assert.Equal("Refused", response.Error);
+            Assert.Equal(error, response.Error);
         }
 
         [Fact]

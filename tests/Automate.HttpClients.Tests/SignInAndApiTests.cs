@@ -76,6 +76,7 @@ namespace Automate.HttpClients.Tests
 
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync("items/1")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("items/1")).StatusCode);
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.GetStringAsync("items/1"));
         }
 
         [Fact]

@@ -155,9 +155,9 @@ namespace IdentityModel.Client
         /// <returns></returns>
         public string TryGet(string name)
         {
-            // The cast turns a missing key into null, but a value that is an object or array makes
-            // the cast throw.
-            return (string)Json?[name];
+            // The cast turns a missing key into null; a value that is an object or array comes back
+            // as its JSON text.
+            return Json?[name] is JContainer container ? container.ToString(Formatting.None) : (string)Json?[name];
         }
     }
 }

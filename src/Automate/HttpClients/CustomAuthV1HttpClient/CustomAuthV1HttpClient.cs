@@ -34,8 +34,9 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
         public async Task<string> GetStringAsync(string path, string correlationId = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             var response = await SendAsync(HttpMethod.Get, path, correlationId, cancellationToken);
-            // The status is not checked, so an error response body comes back as if it were the
-            // result.
+            // A status other than success throws HttpRequestException instead of returning the
+            // error body as the result.
+            response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync();
         }
 
@@ -119,6 +120,7 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
                 loggingHelper.LogTokenEndpoint(baseAddress, tokenEndpoint, tokenResponse.CorrelationId);
                 loggingHelper.LogTokenResponse(tokenResponse, "CreateContainerAsync");
 
+                tokenClient.Dispose();
                 // A failed sign-in throws instead of returning a container; the inner exception is
                 // null unless the failure was an exception.
                 throw new Exception(tokenResponse.Error, tokenResponse.Exception);
@@ -129,6 +131,7 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
             if (tokenResponse.TwoFactorRequired)
             {
                 loggingHelper.LogInformation("CreateContainerAsync", "Two-factor required", tokenResponse.CorrelationId);
+                tokenClient.Dispose();
                 return new HttpClientResultContainer(null, true, DateTime.UtcNow);
             }
 
