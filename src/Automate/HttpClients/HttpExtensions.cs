@@ -67,7 +67,7 @@ namespace Automate.HttpClients
 
             // Every response ends up with an id, so the log entry always has one; the "Missing_"
             // prefix marks ids made up on the client side.
-            var missingCorrelationId = $"Missing_{Guid.NewGuid().ToString()}";
+            var missingCorrelationId = $"Missing_{Guid.NewGuid()}";
             // Reading the id adds this header to the response, so the call changes the response it
             // reads.
             response.Headers.Add(HeaderConstants.CorrelationIdHeaderName, missingCorrelationId);

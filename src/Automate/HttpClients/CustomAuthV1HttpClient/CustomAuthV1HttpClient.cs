@@ -88,8 +88,7 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
 
             _loggingHelper.LogInformation("HttpClient.SendAsync", "Invoking SendAsync", request.GetCorrelationId());
 
-            var httpResponse = await _httpClient.SendAsync(request, cancellationToken);
-            return httpResponse;
+            return await _httpClient.SendAsync(request, cancellationToken);
         }
 
         /// <summary>

@@ -66,15 +66,13 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
         {
             // The object initialiser sets a property on the existing credentials object, so the
             // user name and password stay in place.
-            var client = new CustomAuthV1TokenClient(tokenEndpoint, username, password, handler, loggingHelper)
+            return new CustomAuthV1TokenClient(tokenEndpoint, username, password, handler, loggingHelper)
             {
                 _credentials =
                 {
                     TwoFactorPasscode = twoFactorToken
                 }
             };
-
-            return client;
         }
 
         class Credentials
@@ -140,22 +138,18 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
 
         private HttpRequestMessage GetCredentialsMessage()
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, TokenEndpoint)
+            return new HttpRequestMessage(HttpMethod.Post, TokenEndpoint)
             {
                 Content = new StringContent(JsonConvert.SerializeObject(_credentials), Encoding.UTF8, "application/json")
             };
-
-            return request;
         }
 
         private HttpRequestMessage GetRefreshMessage(string token)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, _tokenRefreshEndpoint)
+            return new HttpRequestMessage(HttpMethod.Post, _tokenRefreshEndpoint)
             {
                 Content = new StringContent($"\"{token}\"", Encoding.UTF8, "application/json")
             };
-
-            return request;
         }
 
         protected virtual void Dispose(bool disposing)

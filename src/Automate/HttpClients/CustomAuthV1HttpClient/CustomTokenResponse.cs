@@ -24,7 +24,7 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
                 {
                     // The result is in ticks (100 ns each), not seconds: one hour left gives
                     // 36,000,000,000.
-                    var expiresIn = (expires.ToUniversalTime().Ticks - DateTime.UtcNow.Ticks);
+                    var expiresIn = expires.ToUniversalTime().Ticks - DateTime.UtcNow.Ticks;
 
                     if (expiresIn > 0)
                     {

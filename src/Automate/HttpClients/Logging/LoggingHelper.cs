@@ -129,7 +129,7 @@ namespace Automate.HttpClients.Logging
             keyValuePairs.Add("MESSAGE", message);
             keyValuePairs.Add("CORRELATION_ID", correlationId);
 
-            action((keyValuePairs));
+            action(keyValuePairs);
         }
 
         #endregion HelperMethods
