@@ -148,11 +148,11 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
                     // request.
                     Task.Run(() =>
                     {
-                        foreach (var t in TokenRefreshed.GetInvocationList())
+                        foreach (var subscriber in TokenRefreshed.GetInvocationList())
                         {
                             try
                             {
-                                ((EventHandler<TokenRefreshedEventArgs>)t).Invoke(this, new TokenRefreshedEventArgs(response.AccessToken, null));
+                                ((EventHandler<TokenRefreshedEventArgs>)subscriber).Invoke(this, new TokenRefreshedEventArgs(response.AccessToken, null));
                             }
                             catch (Exception e)
                             {

@@ -56,9 +56,8 @@ namespace Automate.HttpClients.CustomAuthV1HttpClient
             _client = new HttpClient(innerHttpMessageHandler);
             _client.DefaultRequestHeaders.Accept.Clear();
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            // Sets the same ClientId value that HeaderConstants.ClientCustomHeader holds for API
-            // calls.
-            _client.DefaultRequestHeaders.Add("ClientId", "CLIENT_ID_PLACEHOLDER");
+            // Token calls carry the same ClientId value as the API calls.
+            _client.DefaultRequestHeaders.Add(HeaderConstants.ClientIdentityHeaderName, HeaderConstants.ClientCustomHeader);
         }
 
         internal static CustomAuthV1TokenClient CreateTwoFactorClient(string tokenEndpoint, string username, string password, string twoFactorToken,
